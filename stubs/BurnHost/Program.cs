@@ -1,9 +1,12 @@
 // Host example: does Burn's part in starting the BA (GalreMex) with the engine stand-in, and no more.
 // BurnHost.exe [/uninstall | /repair | /layout] [/passive | /quiet] [arguments for the BA ...]
+// The bundle's own variables come from the <appSettings> of BurnHost.exe.config.
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Reflection;
+using System.Runtime.InteropServices;
 
 namespace BurnHost
 {
@@ -35,6 +38,22 @@ namespace BurnHost
             Command startCommand = (Command)command;
 
             BurnEngine engine = new BurnEngine(Assembly.GetEntryAssembly().Location);
+
+            // The bundle's own variables, from <appSettings>: a whole number is numeric, as Burn infers a <Variable>'s type.
+            foreach (string name in ConfigurationManager.AppSettings)
+            {
+                string value = ConfigurationManager.AppSettings[name];
+                if (Int64.TryParse(value, out long number))
+                {
+                    engine.SetVariableNumeric(name, number);
+                }
+                else
+                {
+                    IntPtr text = Marshal.StringToHGlobalUni(value);
+                    engine.SetVariableString(name, text);
+                    Marshal.FreeHGlobal(text);
+                }
+            }
             IBootstrapperApplication application = new BootstrapperApplicationFactory().Create(engine, ref startCommand);
             engine.Application = application;
 
