@@ -91,7 +91,7 @@ namespace Quabenor
                 OnPropertyChanged();
                 PostDelegatedValue("ProgressPercentage", this.progressPercentage.ToString());
 
-                if (windowHandle != null)
+                if (windowHandle != IntPtr.Zero)
                 {
                     InstallerTaskbar.SetState(windowHandle, (this.progressPercentage <= IndeterminateProgressThreshold) ? InstallerTaskbar.States.Indeterminate : InstallerTaskbar.States.Normal);
                     if (this.progressPercentage > IndeterminateProgressThreshold) { InstallerTaskbar.SetValue(windowHandle, this.progressPercentage, MaxProgressPercentage); }

@@ -536,9 +536,9 @@ namespace Quabenor
         {
             HttpClientHandler httpHandler = new HttpClientHandler();
 
-            if (httpHandler.Proxy != null && proxyCredentials != null)
+            if (proxyCredentials != null)
             {
-                httpHandler.Proxy.Credentials = proxyCredentials;
+                httpHandler.DefaultProxyCredentials = proxyCredentials;
             }
 
             HttpClient httpClient = new HttpClient(new LoggingHandler(httpHandler, Engine));
@@ -1385,7 +1385,7 @@ namespace Quabenor
                         if (serializer.ReadObject(xmlReader) is ConfigurationDictionary deserialzedOverrides)
                         {
                             variableOverrides = deserialzedOverrides;
-                            rollbackOverrides = deserialzedOverrides;
+                            rollbackOverrides = new ConfigurationDictionary(deserialzedOverrides);
                         }
                     }
                 }

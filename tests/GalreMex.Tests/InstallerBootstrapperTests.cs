@@ -1,9 +1,18 @@
 using BurnHost;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Quabenor;
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Serialization;
+using System.Text;
+using System.Threading.Tasks;
+using System.Xml;
 using Xunit;
 
 namespace GalreMex.Tests
@@ -130,6 +139,82 @@ namespace GalreMex.Tests
             finally
             {
                 File.Delete(localSource);
+            }
+        }
+
+        [Fact]
+        public async Task WebRequestsPassTheEnteredCredentialsToTheProxy()
+        {
+            InstallerBootstrapper bootstrapper = (InstallerBootstrapper)Create(LaunchAction.Install);
+            typeof(InstallerBootstrapper).GetField("proxyCredentials", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(bootstrapper, new NetworkCredential("user", "secret"));
+            string authorization = "Proxy-Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("user:secret"));
+            TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            // The proxy asks for credentials until a request carries them.
+            _ = Task.Run(() =>
+            {
+                while (true)
+                {
+                    using (TcpClient connection = proxy.AcceptTcpClient())
+                    using (StreamReader reader = new StreamReader(connection.GetStream()))
+                    {
+                        bool authorized = false;
+                        for (string line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine()) { authorized |= line == authorization; }
+                        byte[] response = Encoding.ASCII.GetBytes(authorized
+                            ? "HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok"
+                            : "HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"Quabenor\"\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                        connection.GetStream().Write(response, 0, response.Length);
+                    }
+                }
+            });
+            IWebProxy previousProxy = HttpClient.DefaultProxy;
+            HttpClient.DefaultProxy = new WebProxy("http://localhost:" + ((IPEndPoint)proxy.LocalEndpoint).Port);
+            try
+            {
+                using (HttpClient client = (HttpClient)typeof(InstallerBootstrapper).GetMethod("CreateHttpClient", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bootstrapper, null))
+                {
+                    Assert.Equal("ok", await client.GetStringAsync("http://downloads.example/"));
+                }
+            }
+            finally
+            {
+                HttpClient.DefaultProxy = previousProxy;
+                proxy.Stop();
+            }
+        }
+
+        [Fact]
+        public void FailedInstallRollsBackTheOverridesToThoseFromBeforeTheCommandLine()
+        {
+            InstallerBootstrapper bootstrapper = (InstallerBootstrapper)Create(LaunchAction.Install);
+            string dataHome = Directory.CreateTempSubdirectory().FullName;
+            string overridesPath = Path.Combine(dataHome, @"QuabenorBox\InstallOverrides.xml");
+            DataContractSerializer serializer = new DataContractSerializer(typeof(Dictionary<string, object>));
+            string previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+            try
+            {
+                using (XmlWriter writer = XmlWriter.Create(overridesPath))
+                {
+                    serializer.WriteObject(writer, new Dictionary<string, object> { ["QuabenorInstallFolder"] = @"D:\Old" });
+                }
+                bootstrapper.Engine.StringVariables["QuabenorInstallFolder"] = @"D:\New";
+
+                // As Run() does when the install fails.
+                foreach (string step in new[] { "RestoreOverriddenVariables", "ManageOverriddenVariables", "RollbackOvereiddenVariables" })
+                {
+                    typeof(InstallerBootstrapper).GetMethod(step, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bootstrapper, null);
+                }
+
+                using (XmlReader reader = XmlReader.Create(overridesPath))
+                {
+                    Assert.Equal(@"D:\Old", ((Dictionary<string, object>)serializer.ReadObject(reader))["QuabenorInstallFolder"]);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
+                Directory.Delete(dataHome, true);
             }
         }
 
