@@ -390,7 +390,7 @@ namespace Quabenor
             //
             if (!Succeeded(exitCode))
             {
-                RollbackOvereiddenVariables();
+                RollbackOverriddenVariables();
             }
 
             //
@@ -442,9 +442,9 @@ namespace Quabenor
                     DataContractSerializer serializer = new DataContractSerializer(variableOverrides.GetType());
                     using (XmlReader xmlReader = XmlReader.Create(InstallOverridesFilePath))
                     {
-                        if (serializer.ReadObject(xmlReader) is ConfigurationDictionary deserialzedOverrides && deserialzedOverrides.ContainsKey(QuabenorInstallFolder))
+                        if (serializer.ReadObject(xmlReader) is ConfigurationDictionary deserializedOverrides && deserializedOverrides.ContainsKey(QuabenorInstallFolder))
                         {
-                            overrideInstallFolder = deserialzedOverrides[QuabenorInstallFolder] as string;
+                            overrideInstallFolder = deserializedOverrides[QuabenorInstallFolder] as string;
                         }
                     }
                 }
@@ -1204,7 +1204,7 @@ namespace Quabenor
                 Thread.Sleep(TimeSpan.FromSeconds((double)10));
             }
 
-            char[] limit = { '=' };
+            char[] separator = { '=' };
             foreach (string arg in Command.GetCommandLineArgs())
             {
                 if (arg.Equals(CleanArgument, StringComparison.InvariantCultureIgnoreCase))
@@ -1217,7 +1217,7 @@ namespace Quabenor
                 }
                 else
                 {
-                    string[] pair = arg.Split(limit, 2);
+                    string[] pair = arg.Split(separator, 2);
                     if (pair.Length == 2)
                     {
                         pair[0] = pair[0].TrimStart('/');
@@ -1329,7 +1329,7 @@ namespace Quabenor
             return true;
         }
 
-        bool RollbackOvereiddenVariables()
+        bool RollbackOverriddenVariables()
         {
             // No need to override arguments on web install, they will be set now.
             // No need to override arguments for delegated installs, they were set on the parent. 
@@ -1382,10 +1382,10 @@ namespace Quabenor
                     DataContractSerializer serializer = new DataContractSerializer(variableOverrides.GetType());
                     using (XmlReader xmlReader = XmlReader.Create(InstallOverridesFilePath))
                     {
-                        if (serializer.ReadObject(xmlReader) is ConfigurationDictionary deserialzedOverrides)
+                        if (serializer.ReadObject(xmlReader) is ConfigurationDictionary deserializedOverrides)
                         {
-                            variableOverrides = deserialzedOverrides;
-                            rollbackOverrides = new ConfigurationDictionary(deserialzedOverrides);
+                            variableOverrides = deserializedOverrides;
+                            rollbackOverrides = new ConfigurationDictionary(deserializedOverrides);
                         }
                     }
                 }

@@ -201,7 +201,7 @@ namespace GalreMex.Tests
                 bootstrapper.Engine.StringVariables["QuabenorInstallFolder"] = @"D:\New";
 
                 // As Run() does when the install fails.
-                foreach (string step in new[] { "RestoreOverriddenVariables", "ManageOverriddenVariables", "RollbackOvereiddenVariables" })
+                foreach (string step in new[] { "RestoreOverriddenVariables", "ManageOverriddenVariables", "RollbackOverriddenVariables" })
                 {
                     typeof(InstallerBootstrapper).GetMethod(step, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bootstrapper, null);
                 }
