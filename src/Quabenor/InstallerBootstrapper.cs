@@ -1201,7 +1201,7 @@ namespace Quabenor
 
             if (ProcessBaseName?.StartsWith("QuabenorDeploy", StringComparison.OrdinalIgnoreCase) == true || ProcessBaseName?.StartsWith("OutlookDeploy", StringComparison.OrdinalIgnoreCase) == true)
             {
-                Thread.Sleep(TimeSpan.FromSeconds((double)10));
+                Thread.Sleep(TimeSpan.FromSeconds(10));
             }
 
             char[] separator = { '=' };
@@ -1402,7 +1402,7 @@ namespace Quabenor
             {
                 quabenorInstallFolderDefault = System.Environment.Is64BitOperatingSystem ?
                     "[ProgramFiles64Folder]QuabenorBox\\Quabenor" : "[ProgramFilesFolder]QuabenorBox\\Quabenor";
-                string quabenorInstallFolderDefaultX86 = $"[ProgramFilesFolder]QuabenorBox\\Quabenor";
+                string quabenorInstallFolderDefaultX86 = "[ProgramFilesFolder]QuabenorBox\\Quabenor";
                 RestoreOverriddenVariable(Engine.StringVariables, QuabenorInstallFolderX86, quabenorInstallFolderDefaultX86);
             }
 
@@ -1412,7 +1412,7 @@ namespace Quabenor
 
         void RestoreOverriddenVariable<variableType>(Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Engine.Variables<variableType> variables, string variableName, variableType defaultValue)
         {
-            if (!variables.Contains(variableName) || variables[variableName] is string value && string.IsNullOrWhiteSpace(variables[variableName] as string))
+            if (!variables.Contains(variableName) || variables[variableName] is string value && string.IsNullOrWhiteSpace(value))
             {
                 object overrideValue = variableOverrides.ContainsKey(variableName) ? variableOverrides[variableName] : null;
                 if (overrideValue != null)
@@ -1447,8 +1447,6 @@ namespace Quabenor
 
             LogMethod();
 
-            bool clearOverrides = false;
-
             if (variableOverrides.Count > 0)
             {
                 DataContractSerializer serializer = new DataContractSerializer(variableOverrides.GetType());
@@ -1467,11 +1465,6 @@ namespace Quabenor
                 }
             }
             else
-            {
-                clearOverrides = true;
-            }
-
-            if (clearOverrides)
             {
                 ClearOverrides();
             }
