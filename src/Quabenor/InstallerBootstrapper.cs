@@ -1396,13 +1396,13 @@ namespace Quabenor
             }
 
             // Restore values on the engine.
-            string quabenorInstallFolderDefault = "[LocalAppDataFolder]QuabenorBox\\Quabenor";
+            string quabenorInstallFolderDefault = "[LocalAppDataFolder]" + InstallationSubPath;
 
             if (IsPerMachineInstaller)
             {
                 quabenorInstallFolderDefault = System.Environment.Is64BitOperatingSystem ?
-                    "[ProgramFiles64Folder]QuabenorBox\\Quabenor" : "[ProgramFilesFolder]QuabenorBox\\Quabenor";
-                string quabenorInstallFolderDefaultX86 = "[ProgramFilesFolder]QuabenorBox\\Quabenor";
+                    "[ProgramFiles64Folder]" + InstallationSubPath : "[ProgramFilesFolder]" + InstallationSubPath;
+                string quabenorInstallFolderDefaultX86 = "[ProgramFilesFolder]" + InstallationSubPath;
                 RestoreOverriddenVariable(Engine.StringVariables, QuabenorInstallFolderX86, quabenorInstallFolderDefaultX86);
             }
 
